@@ -1,0 +1,232 @@
+using System;
+using System.Windows.Input;
+using SDM.Core.Abstractions;
+using SDM.Plugin.SDK.Registration;
+using SDM.UI.Foundation.Localization;
+using SDM.UI.Foundation.Mvvm;
+using Prism.Events;
+using Plugin.Platform.Alarm.Services;
+
+namespace Plugin.Platform.Alarm.Wpf.ViewModels;
+
+[Singleton]
+public sealed class AlarmSettingsViewModel : SecuredObservableObject
+{
+    private readonly DefaultAlarmSettingsService _settingsService;
+    private readonly Models.AlarmSettings _draft;
+    private readonly ILocalizationService _localizationService;
+    private readonly IAlarmSystem _alarmService;
+    private readonly ILogService _logger;
+    private readonly IEventAggregator _toastService;
+
+    public ICommand SaveCommand => _saveCommand ??= new PermissionCommand(_securityService, "Alarm.Config", ExecuteCommand_Save);
+    private int _isCommandBusy_Save;
+    private PermissionCommand _saveCommand;
+    public ICommand ResetCommand => _resetCommand ??= new PermissionCommand(_securityService, "Alarm.Config", ExecuteCommand_Reset);
+    private int _isCommandBusy_Reset;
+    private PermissionCommand _resetCommand;
+    public ICommand ClearAllActiveCommand => _clearAllActiveCommand ??= new PermissionCommand(_securityService, "Alarm.Clear", ExecuteCommand_ClearAllActive);
+    private int _isCommandBusy_ClearAllActive;
+    private PermissionCommand _clearAllActiveCommand;
+
+    public AlarmSettingsViewModel(
+        DefaultAlarmSettingsService settingsService,
+        IAlarmSystem alarmService,
+        ILogService logger,
+        IEventAggregator eventAggregator,
+        ILocalizationService? localizationService = null,
+        ISecurityService? securityService = null, ISecurityAuditService? auditService = null, Prism.Dialogs.IDialogService? messageDialogService = null, IEventAggregator? toastService = null)
+        : base(securityService, eventAggregator, auditService, messageDialogService)
+    {
+        _settingsService = settingsService;
+        _localizationService = localizationService;
+        _alarmService = alarmService;
+        _logger = logger;
+        _toastService = toastService;
+        _draft = settingsService.BeginEdit();
+        _maxHistoryCount = _draft.MaxHistoryCount;
+        _buzzerEnabled = _draft.BuzzerEnabled;
+        _autoAcknowledgeDelaySec = _draft.AutoAcknowledgeDelaySec;
+        _activeRaiseDedupWindowMs = _draft.ActiveRaiseDedupWindowMs;
+        _clearDebounceMs = _draft.ClearDebounceMs;
+    }
+
+    private void ExecuteCommand_Save()
+    {
+        if (System.Threading.Interlocked.CompareExchange(ref _isCommandBusy_Save, 1, 0) != 0) return;
+            var __audit = new SecurityAuditEntry
+            {
+                Action = "Alarm.Config",
+                Username = _securityService?.CurrentUser?.Username ?? string.Empty,
+                Result = AuditResult.Success
+            };
+            try
+            {
+    Save();
+            }
+            catch (Exception ex)
+            {
+                    __audit.Result = AuditResult.Failed;
+                    __audit.Detail = ex.Message;
+            throw;
+            }
+            finally
+            {
+                System.Threading.Interlocked.Exchange(ref _isCommandBusy_Save, 0);
+                try { _audit?.Log(__audit); } catch { }
+            }
+    }
+
+    private void ExecuteCommand_Reset()
+    {
+        if (System.Threading.Interlocked.CompareExchange(ref _isCommandBusy_Reset, 1, 0) != 0) return;
+            var __audit = new SecurityAuditEntry
+            {
+                Action = "Alarm.Config",
+                Username = _securityService?.CurrentUser?.Username ?? string.Empty,
+                Result = AuditResult.Success
+            };
+            try
+            {
+    if (!RequestJustification("Alarm.Config", "Reset", out var __justification))
+                    {
+                        __audit.Result = AuditResult.Rejected;
+                        __audit.Detail = "用户取消理由输入";
+                        return;
+                    }
+                    __audit.Justification = __justification;
+    Reset();
+            }
+            catch (Exception ex)
+            {
+                    __audit.Result = AuditResult.Failed;
+                    __audit.Detail = ex.Message;
+            throw;
+            }
+            finally
+            {
+                System.Threading.Interlocked.Exchange(ref _isCommandBusy_Reset, 0);
+                try { _audit?.Log(__audit); } catch { }
+            }
+    }
+
+    private void ExecuteCommand_ClearAllActive()
+    {
+        if (System.Threading.Interlocked.CompareExchange(ref _isCommandBusy_ClearAllActive, 1, 0) != 0) return;
+            var __audit = new SecurityAuditEntry
+            {
+                Action = "Alarm.Clear",
+                Username = _securityService?.CurrentUser?.Username ?? string.Empty,
+                Result = AuditResult.Success
+            };
+            try
+            {
+    ClearAllActive();
+            }
+            catch (Exception ex)
+            {
+                    __audit.Result = AuditResult.Failed;
+                    __audit.Detail = ex.Message;
+            throw;
+            }
+            finally
+            {
+                System.Threading.Interlocked.Exchange(ref _isCommandBusy_ClearAllActive, 0);
+                try { _audit?.Log(__audit); } catch { }
+            }
+    }
+
+    private string GetText(string key, string defaultValue)
+        => _localizationService?.GetText(key, defaultValue) ?? defaultValue;
+
+    private int _maxHistoryCount;
+    private bool _buzzerEnabled;
+    private int _autoAcknowledgeDelaySec;
+    private int _activeRaiseDedupWindowMs;
+    private int _clearDebounceMs;
+    private string _statusText = string.Empty;
+
+    public int MaxHistoryCount
+    {
+        get => _maxHistoryCount;
+        set => SetProperty(ref _maxHistoryCount, value);
+    }
+
+    public bool BuzzerEnabled
+    {
+        get => _buzzerEnabled;
+        set => SetProperty(ref _buzzerEnabled, value);
+    }
+
+    public int AutoAcknowledgeDelaySec
+    {
+        get => _autoAcknowledgeDelaySec;
+        set => SetProperty(ref _autoAcknowledgeDelaySec, value);
+    }
+
+    public int ActiveRaiseDedupWindowMs
+    {
+        get => _activeRaiseDedupWindowMs;
+        set => SetProperty(ref _activeRaiseDedupWindowMs, value);
+    }
+
+    public int ClearDebounceMs
+    {
+        get => _clearDebounceMs;
+        set => SetProperty(ref _clearDebounceMs, value);
+    }
+
+    public string StatusText
+    {
+        get => _statusText;
+        private set => SetProperty(ref _statusText, value);
+    }
+
+    [SDM.Core.Security.PermissionCommand("Alarm.Config")]
+    private void Save() => AsyncUi.FireAndForget(() => SaveOperationHelper.RunAsync(
+        () =>
+        {
+            _draft.MaxHistoryCount = _maxHistoryCount;
+            _draft.BuzzerEnabled = _buzzerEnabled;
+            _draft.AutoAcknowledgeDelaySec = _autoAcknowledgeDelaySec;
+            _draft.ActiveRaiseDedupWindowMs = _activeRaiseDedupWindowMs;
+            _draft.ClearDebounceMs = _clearDebounceMs;
+
+            _settingsService.Save(_draft);
+        },
+        () => "报警设置已保存，重启后生效。",
+        ex => GetText("Alarm.SaveFailed", "保存失败: ") + ex.Message,
+        setStatus: text => StatusText = text,
+        toastService: _toastService,
+        logger: _logger,
+        logMessageFactory: ex => $"[AlarmSettings] 保存失败: {ex.Message}"),
+        "AlarmSettings.Save");
+
+    [SDM.Core.Security.PermissionCommand("Alarm.Config", RequireJustification = true)]
+    private void Reset()
+    {
+        var defaults = new Models.AlarmSettings();
+        MaxHistoryCount = defaults.MaxHistoryCount;
+        BuzzerEnabled = defaults.BuzzerEnabled;
+        AutoAcknowledgeDelaySec = defaults.AutoAcknowledgeDelaySec;
+        ActiveRaiseDedupWindowMs = defaults.ActiveRaiseDedupWindowMs;
+        ClearDebounceMs = defaults.ClearDebounceMs;
+        StatusText = "已恢复默认值，保存并重启后生效。";
+    }
+
+    [SDM.Core.Security.PermissionCommand("Alarm.Clear")]
+    private void ClearAllActive()
+    {
+        try
+        {
+            _alarmService.ClearAll();
+            StatusText = GetText("Alarm.AllActiveCleared", "已清除所有活动报警");
+            _logger?.Info("[AlarmSettings] 已清除所有活动报警");
+        }
+        catch (Exception ex)
+        {
+            StatusText = GetText("Alarm.ClearAllFailed", "清除失败: ") + ex.Message;
+            _logger?.Warn("[AlarmSettings] 清除失败: " + ex.Message);
+        }
+    }
+}
