@@ -124,6 +124,7 @@ namespace SDM.Core.Models
     public enum MonitorConditionKind
     {
         IoValue,
+        Axis,
         Variable
     }
 

@@ -99,19 +99,21 @@ internal sealed class DefaultAlarmService
             }
             else
             {
-                var state = existing == null ? AlarmState.Active : (existing.State & AlarmState.Acknowledged);
+                // 升级沿用当前周期的标识、发生时间与确认状态；已清除报警重新置位开启新周期。
+                var cycle = existing != null && IsActive(existing) ? existing : null;
+                var state = cycle == null ? AlarmState.Active : (cycle.State & AlarmState.Acknowledged);
                 state |= AlarmState.Active;
 
                 var newAlarm = new SDM.Core.Models.Alarm
                 {
-                    Id = existing?.Id ?? Guid.NewGuid(),
+                    Id = cycle?.Id ?? Guid.NewGuid(),
                     AlarmId = normalizedRequest.AlarmId,
                     Category = normalizedRequest.Category ?? string.Empty,
                     Level = normalizedRequest.Level,
                     State = state,
                     SourceInfo = new AlarmSource(normalizedRequest.Source.PluginId, normalizedRequest.Source.SourceType, normalizedRequest.Source.SourceKey),
                     MessageInfo = normalizedRequest.Message ?? new AlarmMessage(string.Empty, string.Empty),
-                    OccurredTime = existing?.OccurredTime ?? occurredTime,
+                    OccurredTime = cycle?.OccurredTime ?? occurredTime,
                     UpdatedTime = now,
                     ClearedTime = null,
                     Payload = normalizedRequest.Payload?.ToDictionary(k => k.Key, v => v.Value) ?? new Dictionary<string, object>(),
