@@ -1,0 +1,125 @@
+using Microsoft.Extensions.DependencyInjection;
+using Newtonsoft.Json.Linq;
+using Plugin.Platform.Alarm.Services;
+using Plugin.Platform.Alarm.Wpf.ViewModels;
+using Prism.Dialogs;
+using SDM.Core.Abstractions;
+using SDM.Core.Enums;
+using SDM.Host;
+
+namespace Plugin.Platform.Alarm.Tests;
+
+public sealed class SettingsTests
+{
+    [Fact]
+    public void Save_WritesMachineJson_UploadsTheChangedParameters_AndShowsAfterARestart()
+    {
+        using var first = new AlarmTestHost();
+        var settings = first.Get<AlarmSettingsViewModel>();
+        settings.MaxHistoryCount = 1000;
+        settings.BuzzerEnabled = false;
+
+        settings.SaveCommand.Execute(null);
+
+        Assert.Equal("报警设置已保存，重启后生效。", settings.StatusText);
+        SpinWait.SpinUntil(() => { lock (first.Uploads) return first.Uploads.Count >= 2; }, 5000);
+        Assert.Equal(
+            ["settings/Alarm/BuzzerEnabled: true -> false", "settings/Alarm/MaxHistoryCount: 50000 -> 1000"],
+            first.Uploads.Select(u => $"{u.ParameterPath}: {u.OldValue} -> {u.NewValue}").Order());
+        Assert.All(first.Uploads, u => Assert.Equal("operator", u.OperatorName));
+        Assert.Equal(50000, first.Get<DefaultAlarmSettingsService>().Settings.MaxHistoryCount);
+
+        using var host = first.Restart();
+        Assert.Equal(1000, host.Get<DefaultAlarmSettingsService>().Settings.MaxHistoryCount);
+    }
+
+    [Fact]
+    public void Save_OfAnInvalidDraft_ShowsTheValidationError_AndWritesNothing()
+    {
+        using var host = new AlarmTestHost();
+        string before = File.ReadAllText(Path.Combine(host.Folder, "machine.json"));
+        var settings = host.Get<AlarmSettingsViewModel>();
+        settings.MaxHistoryCount = 0;
+
+        settings.SaveCommand.Execute(null);
+
+        Assert.Equal("保存失败: 报警保留条数和延时配置无效。", settings.StatusText);
+        Assert.Equal(before, File.ReadAllText(Path.Combine(host.Folder, "machine.json")));
+        Assert.Empty(host.Uploads);
+    }
+
+    [Theory]
+    [InlineData("MaxHistoryCount", "0")]
+    [InlineData("AutoAcknowledgeDelaySec", "-1")]
+    [InlineData("ActiveRaiseDedupWindowMs", "-1")]
+    [InlineData("ClearDebounceMs", "-1")]
+    [InlineData("DefaultActionMappings", "null")]
+    [InlineData("ActionRules", "null")]
+    [InlineData("DefaultActionMappings", "[]")]
+    [InlineData("DefaultActionMappings", "[{Level:'Info'},{Level:'Info'},{Level:'Transition'},{Level:'Warning'},{Level:'Exception'},{Level:'Error'},{Level:'Critical'},{Level:'Fatal'}]")]
+    [InlineData("DefaultActionMappings", "[{Level:'Info',Action:9},{Level:'Transition'},{Level:'Warning'},{Level:'Exception'},{Level:'Error'},{Level:'Critical'},{Level:'Fatal'}]")]
+    [InlineData("ActionRules", "[{Name:'r',Action:9}]")]
+    [InlineData("ActionRules", "[{Name:'r',Level:9}]")]
+    [InlineData("ActionRules", "[{Name:'r',Handling:{TimeoutSeconds:0}}]")]
+    [InlineData("ActionRules", "[{Name:'r',Handling:{TimeoutSeconds:86401}}]")]
+    [InlineData("ActionRules", "[{Name:'r',Handling:{TimeoutSeconds:10,Inputs:null}}]")]
+    public void Settings_AreValidatedAtStart(string field, string json)
+    {
+        using var host = new AlarmTestHost(m => m["AlarmSettings"]![field] = JToken.Parse(json));
+
+        Assert.Throws<InvalidDataException>(() => host.Get<DefaultAlarmSettingsService>());
+    }
+
+    [Fact]
+    public void Reset_NeedsAJustification()
+    {
+        var dialog = new AlarmTestHost.QueuedDialog("  ", "产线换型");
+        var audit = new List<SecurityAuditEntry>();
+        using var host = new AlarmTestHost(configure: s => s
+            .AddSingleton<IDialogService>(dialog)
+            .AddSingleton<ISecurityAuditService>(new AuditRecorder(audit)));
+        var settings = host.Get<AlarmSettingsViewModel>();
+        settings.ClearDebounceMs = 123;
+
+        settings.ResetCommand.Execute(null);
+        Assert.Equal(123, settings.ClearDebounceMs);
+        settings.ResetCommand.Execute(null);
+
+        Assert.Equal(500, settings.ClearDebounceMs);
+        Assert.Equal([AuditResult.Rejected, AuditResult.Success], audit.Select(a => a.Result));
+        Assert.Equal("产线换型", audit[^1].Justification);
+    }
+
+    [Fact]
+    public void Commands_AreRefusedWithoutTheirPermission()
+    {
+        using var host = new AlarmTestHost(configure: s => s.AddSingleton<ISecurityService>(new SignedInUser("viewer", "Alarm.Config")));
+        host.Raise("A1", AlarmLevel.Warning);
+        var settings = host.Get<AlarmSettingsViewModel>();
+
+        Assert.True(settings.SaveCommand.CanExecute(null));
+        Assert.False(settings.ClearAllActiveCommand.CanExecute(null));
+        settings.ClearAllActiveCommand.Execute(null);
+
+        Assert.Single(host.Alarms.GetActiveAlarms());
+        Assert.Equal(string.Empty, settings.StatusText);
+    }
+
+    [Fact]
+    public void ClearAllActive_ClearsTheActiveAlarms()
+    {
+        using var host = new AlarmTestHost(m => m["AlarmSettings"]!["ClearDebounceMs"] = 0);
+        host.Raise("A1", AlarmLevel.Warning);
+        var settings = host.Get<AlarmSettingsViewModel>();
+
+        settings.ClearAllActiveCommand.Execute(null);
+
+        Assert.Empty(host.Alarms.GetActiveAlarms());
+        Assert.Equal("已清除所有活动报警", settings.StatusText);
+    }
+
+    private sealed class AuditRecorder(List<SecurityAuditEntry> entries) : ISecurityAuditService
+    {
+        public void Log(SecurityAuditEntry entry) => entries.Add(entry);
+    }
+}
