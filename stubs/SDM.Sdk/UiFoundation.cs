@@ -39,20 +39,28 @@ namespace SDM.UI.Foundation.Mvvm
     }
 
     /// <summary>A view model whose commands check the current user's permissions and write the security audit.</summary>
-    public abstract class SecuredObservableObject(
-        ISecurityService? securityService,
-        IEventAggregator eventAggregator,
-        ISecurityAuditService? auditService,
-        IDialogService? dialogService) : ObservableObject
+    public abstract class SecuredObservableObject : ObservableObject
     {
-        protected readonly ISecurityService? _securityService = securityService;
-        protected readonly ISecurityAuditService? _audit = auditService;
+        protected readonly ISecurityService? _securityService;
+        protected readonly ISecurityAuditService? _audit;
+        private readonly IDialogService? _dialogService;
+
+        protected SecuredObservableObject(
+            ISecurityService? securityService,
+            IEventAggregator eventAggregator,
+            ISecurityAuditService? auditService,
+            IDialogService? dialogService)
+        {
+            _securityService = securityService;
+            _audit = auditService;
+            _dialogService = dialogService;
+        }
 
         /// <summary>Asks the user for a reason; no dialog service, a cancel or an empty answer is a refusal.</summary>
         protected bool RequestJustification(string permission, string action, out string justification)
         {
             string? answer = null;
-            dialogService?.ShowDialog("JustificationDialog", new DialogParameters { ["permission"] = permission, ["action"] = action },
+            _dialogService?.ShowDialog("JustificationDialog", new DialogParameters { ["permission"] = permission, ["action"] = action },
                 result => answer = result.Result == ButtonResult.OK ? result.Parameters.GetValueOrDefault("text") as string : null);
             justification = answer?.Trim() ?? string.Empty;
             return justification.Length > 0;
