@@ -45,8 +45,10 @@ public sealed class AlarmServiceTests
         using var host = new AlarmTestHost();
         Alarm first = host.Raise("A1", AlarmLevel.Warning, "first");
 
+        host.Raise("A1", AlarmLevel.Warning, "same");
         Alarm refreshed = host.Raise("A1", AlarmLevel.Info, "lower");
         Assert.Equal((first.Id, AlarmLevel.Warning, "first"), (refreshed.Id, refreshed.Level, refreshed.MessageInfo!.DefaultText));
+        Assert.True(refreshed.UpdatedTime > first.UpdatedTime);
         Assert.Single(host.Changes);
         Assert.Single(host.Actions);
 

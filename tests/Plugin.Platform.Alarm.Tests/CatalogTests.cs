@@ -22,8 +22,12 @@ public sealed class CatalogTests
     [Fact]
     public void Cfg_ListsMonitorRulesAndDictionary_IoFaultOnlyForDiOnlyAlarmRules_MonitorEntriesWin()
     {
-        using var host = new AlarmTestHost(m => ((JArray)m["AlarmDictionary"]!).Add(JObject.Parse(
-            "{AlarmId:'Monitor:AirPressure',DisplayName:'字典气压',Category:'Dict',Level:'Fatal',DefaultText:'字典文本'}")));
+        using var host = new AlarmTestHost(m =>
+        {
+            ((JArray)m["AlarmDictionary"]!).Add(JObject.Parse(
+                "{AlarmId:'Monitor:AirPressure',DisplayName:'字典气压',Category:'Dict',Level:'Fatal',DefaultText:'字典文本'}"));
+            m["MonitorRules"]![0]!["Alarm"] = JObject.Parse("{Message:'急停'}");
+        });
 
         var cfg = host.Alarms.GetAllCfg().ToDictionary(e => e.AlarmId);
 
@@ -33,7 +37,7 @@ public sealed class CatalogTests
             cfg.Keys.Order());
         Assert.Equal(("Ai", AlarmLevel.Warning, "气源压力偏低"), (cfg["Monitor:AirPressure"].Category, cfg["Monitor:AirPressure"].Level, cfg["Monitor:AirPressure"].Message));
         Assert.Equal(("Di", AlarmLevel.Transition), (cfg["Monitor:DoorGuard:IoFault"].Category, cfg["Monitor:DoorGuard:IoFault"].Level));
-        Assert.Equal(AlarmLevel.Fatal, cfg["Monitor:EStopButton"].Level);
+        Assert.Equal((AlarmLevel.Fatal, "急停"), (cfg["Monitor:EStopButton"].Level, cfg["Monitor:EStopButton"].Message));
         Assert.Equal(("Axis", AlarmLevel.Warning), (cfg["Monitor:AxisXFollowing"].Category, cfg["Monitor:AxisXFollowing"].Level));
         Assert.False(cfg["Monitor:CycleTimeout"].Enabled);
         Assert.Equal("真空压力低", cfg["VAC_LOW"].DisplayName);

@@ -16,15 +16,17 @@ public sealed class SettingsTests
     {
         using var first = new AlarmTestHost();
         var settings = first.Get<AlarmSettingsViewModel>();
-        settings.MaxHistoryCount = 1000;
-        settings.BuzzerEnabled = false;
+        (settings.MaxHistoryCount, settings.BuzzerEnabled, settings.AutoAcknowledgeDelaySec) = (1000, false, 5);
+        (settings.ActiveRaiseDedupWindowMs, settings.ClearDebounceMs) = (800, 300);
 
         settings.SaveCommand.Execute(null);
 
         Assert.Equal("报警设置已保存，重启后生效。", settings.StatusText);
-        SpinWait.SpinUntil(() => { lock (first.Uploads) return first.Uploads.Count >= 2; }, 5000);
+        SpinWait.SpinUntil(() => { lock (first.Uploads) return first.Uploads.Count >= 5; }, 5000);
         Assert.Equal(
-            ["settings/Alarm/BuzzerEnabled: true -> false", "settings/Alarm/MaxHistoryCount: 50000 -> 1000"],
+            ["settings/Alarm/ActiveRaiseDedupWindowMs: 1000 -> 800", "settings/Alarm/AutoAcknowledgeDelaySec: 0 -> 5",
+             "settings/Alarm/BuzzerEnabled: true -> false", "settings/Alarm/ClearDebounceMs: 2000 -> 300",
+             "settings/Alarm/MaxHistoryCount: 50000 -> 1000"],
             first.Uploads.Select(u => $"{u.ParameterPath}: {u.OldValue} -> {u.NewValue}").Order());
         Assert.All(first.Uploads, u => Assert.Equal("operator", u.OperatorName));
         Assert.Equal(50000, first.Get<DefaultAlarmSettingsService>().Settings.MaxHistoryCount);
