@@ -19,17 +19,18 @@ internal sealed class AlarmTestHost : IDisposable
     {
         Folder = folder ?? Directory.CreateTempSubdirectory("alarm-tests-").FullName;
         string machinePath = Path.Combine(Folder, "machine.json");
-        if (folder == null || editMachine != null)
+        if (!File.Exists(machinePath) || editMachine != null)
         {
             var machine = JObject.Parse(File.ReadAllText(File.Exists(machinePath) ? machinePath : Path.Combine(AppContext.BaseDirectory, "machine.json")));
             editMachine?.Invoke(machine);
             File.WriteAllText(machinePath, machine.ToString());
         }
 
+        var recorder = new Recorder(Actions, Uploads);
         Provider = PluginContainer.Build(Folder, services =>
         {
-            services.AddSingleton<IAlarmActionExecutor>(new Recorder(Actions, Uploads));
-            services.AddSingleton<IParameterChangeUploader>(new Recorder(Actions, Uploads));
+            services.AddSingleton<IAlarmActionExecutor>(recorder);
+            services.AddSingleton<IParameterChangeUploader>(recorder);
             configure?.Invoke(services);
         });
         Get<IEventAggregator>().GetEvent<PubSubEvent<AlarmChangedEvent>>().Subscribe(Changes.Add);

@@ -79,7 +79,6 @@ public sealed class StoreTests
             new AlarmAuditRecord { AlarmId = "OLD", Operation = AlarmAuditOperation.Raise },
             new AlarmAuditRecord { AlarmId = "OLD", Operation = AlarmAuditOperation.Clear },
         }));
-        File.Copy(Path.Combine(AppContext.BaseDirectory, "machine.json"), Path.Combine(folder, "machine.json"));
 
         using var first = new AlarmTestHost(folder: folder);
         first.Alarms.GetActiveAlarms();
