@@ -63,6 +63,8 @@ internal sealed partial class AlarmManagementViewModel : SecuredObservableObject
     private string _meanTimeBetweenFaultsText = "--";
     private DateTime _historyFrom = DateTime.Today.AddDays(-7);
     private DateTime _historyTo = DateTime.Now;
+    // 结束日期为今天或以后时随当前时间推进；选定过去的日期则保持不变。
+    private bool _historyToFollowsNow = true;
 
     public ObservableCollection<AlarmItemViewModel> CurrentAlarms { get; }
     public ObservableCollection<AlarmItemViewModel> HistoryAlarms { get; }
@@ -93,6 +95,7 @@ internal sealed partial class AlarmManagementViewModel : SecuredObservableObject
         {
             if (SetProperty(ref _historyTo, value))
             {
+                _historyToFollowsNow = value >= DateTime.Today;
                 RefreshData();
             }
         }
@@ -256,6 +259,7 @@ internal sealed partial class AlarmManagementViewModel : SecuredObservableObject
         if (TryReadDate(parameters, "To", out var to) || TryReadDate(parameters, "ToDate", out to))
         {
             _historyTo = to;
+            _historyToFollowsNow = to >= DateTime.Today;
             OnPropertyChanged(nameof(HistoryTo));
         }
     }
@@ -305,7 +309,7 @@ internal sealed partial class AlarmManagementViewModel : SecuredObservableObject
         _isRefreshing = true;
         try
         {
-            if (HistoryTo < DateTime.Now)
+            if (_historyToFollowsNow && HistoryTo < DateTime.Now)
             {
                 _historyTo = DateTime.Now;
                 OnPropertyChanged(nameof(HistoryTo));
