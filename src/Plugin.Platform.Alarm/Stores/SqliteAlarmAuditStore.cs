@@ -10,7 +10,7 @@ using System.Data.SQLite;
 namespace Plugin.Platform.Alarm.Stores;
 
 /// <summary>
-/// 报警审计防篡改存储（M-14a 硬化）。
+/// 报警审计防篡改存储。
 /// 每条审计记录计算 <c>hash = SHA256(前链哈希 ‖ 本条内容)</c>，串成哈希链，
 /// 首条的 prev-hash 为创世常量。篡改/删除中间记录会使后续哈希校验失败，
 /// 由 <see cref="VerifyChain"/> 识别。

@@ -11,7 +11,7 @@ using System.Data.SQLite;
 namespace Plugin.Platform.Alarm.Stores;
 
 /// <summary>
-/// 报警历史存储（M-14a 替换 JSON）。
+/// 报警历史存储（替换 JSON）。
 /// 同一报警每次变更追加一行，行 id = <c>alarmId_updatedTicks</c>；
 /// 滚动保留最近 N 条（按 updated 倒序）。
 /// </summary>
