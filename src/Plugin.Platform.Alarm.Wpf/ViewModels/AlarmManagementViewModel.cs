@@ -549,7 +549,7 @@ internal sealed partial class AlarmManagementViewModel : SecuredObservableObject
     private void UpdateAnalytics(IReadOnlyList<AlarmAuditRecord> alarmOccurrences)
     {
         var faults = alarmOccurrences
-            .Where(x => (int)x.Level >= (int)AlarmLevel.Error)
+            .Where(x => x.Level >= AlarmLevel.Error)
             .OrderBy(x => x.Timestamp)
             .ToList();
 

@@ -90,12 +90,12 @@ internal sealed class AlarmToastNotifier : IDisposable
         {
             var tone = MapToToastLevel(alarm.Level);
             var text = BuildRaiseText(alarm);
-            var durationMs = (int)alarm.Level >= (int)AlarmLevel.Error ? 6000 : 3500;
+            var durationMs = alarm.Level >= AlarmLevel.Error ? 6000 : 3500;
             ToastNotificationPublisher.PublishToast(_eventBus, text, tone, durationMs);
 
             // 弹图判定:阻断型报警,或 Error 及以上且带图。
             var isBlocking = IsBlockingStopAlarm(alarm);
-            if (isBlocking || ((int)alarm.Level >= (int)AlarmLevel.Error && HasImagePayload(alarm)))
+            if (isBlocking || (alarm.Level >= AlarmLevel.Error && HasImagePayload(alarm)))
             {
                 _dialogCoordinator.ShowOrAppend(alarm, isBlocking);
             }
