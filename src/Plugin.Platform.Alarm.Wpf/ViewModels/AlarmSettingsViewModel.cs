@@ -19,14 +19,14 @@ public sealed class AlarmSettingsViewModel : SecuredObservableObject
     private readonly ILogService _logger;
     private readonly IEventAggregator _toastService;
 
-    public ICommand SaveCommand => _saveCommand ??= new PermissionCommand(_securityService, "Alarm.Config", ExecuteCommand_Save);
-    private int _isCommandBusy_Save;
+    public ICommand SaveCommand => _saveCommand ??= new PermissionCommand(_securityService, "Alarm.Config", ExecuteSaveCommand);
+    private int _isSaveCommandBusy;
     private PermissionCommand _saveCommand;
-    public ICommand ResetCommand => _resetCommand ??= new PermissionCommand(_securityService, "Alarm.Config", ExecuteCommand_Reset);
-    private int _isCommandBusy_Reset;
+    public ICommand ResetCommand => _resetCommand ??= new PermissionCommand(_securityService, "Alarm.Config", ExecuteResetCommand);
+    private int _isResetCommandBusy;
     private PermissionCommand _resetCommand;
-    public ICommand ClearAllActiveCommand => _clearAllActiveCommand ??= new PermissionCommand(_securityService, "Alarm.Clear", ExecuteCommand_ClearAllActive);
-    private int _isCommandBusy_ClearAllActive;
+    public ICommand ClearAllActiveCommand => _clearAllActiveCommand ??= new PermissionCommand(_securityService, "Alarm.Clear", ExecuteClearAllActiveCommand);
+    private int _isClearAllActiveCommandBusy;
     private PermissionCommand _clearAllActiveCommand;
 
     public AlarmSettingsViewModel(
@@ -51,89 +51,89 @@ public sealed class AlarmSettingsViewModel : SecuredObservableObject
         _clearDebounceMs = _draft.ClearDebounceMs;
     }
 
-    private void ExecuteCommand_Save()
+    private void ExecuteSaveCommand()
     {
-        if (System.Threading.Interlocked.CompareExchange(ref _isCommandBusy_Save, 1, 0) != 0) return;
-            var __audit = new SecurityAuditEntry
-            {
-                Action = "Alarm.Config",
-                Username = _securityService?.CurrentUser?.Username ?? string.Empty,
-                Result = AuditResult.Success
-            };
-            try
-            {
-    Save();
-            }
-            catch (Exception ex)
-            {
-                    __audit.Result = AuditResult.Failed;
-                    __audit.Detail = ex.Message;
+        if (System.Threading.Interlocked.CompareExchange(ref _isSaveCommandBusy, 1, 0) != 0) return;
+        var audit = new SecurityAuditEntry
+        {
+            Action = "Alarm.Config",
+            Username = _securityService?.CurrentUser?.Username ?? string.Empty,
+            Result = AuditResult.Success
+        };
+        try
+        {
+            Save();
+        }
+        catch (Exception ex)
+        {
+            audit.Result = AuditResult.Failed;
+            audit.Detail = ex.Message;
             throw;
-            }
-            finally
-            {
-                System.Threading.Interlocked.Exchange(ref _isCommandBusy_Save, 0);
-                try { _audit?.Log(__audit); } catch { }
-            }
+        }
+        finally
+        {
+            System.Threading.Interlocked.Exchange(ref _isSaveCommandBusy, 0);
+            try { _audit?.Log(audit); } catch { }
+        }
     }
 
-    private void ExecuteCommand_Reset()
+    private void ExecuteResetCommand()
     {
-        if (System.Threading.Interlocked.CompareExchange(ref _isCommandBusy_Reset, 1, 0) != 0) return;
-            var __audit = new SecurityAuditEntry
+        if (System.Threading.Interlocked.CompareExchange(ref _isResetCommandBusy, 1, 0) != 0) return;
+        var audit = new SecurityAuditEntry
+        {
+            Action = "Alarm.Config",
+            Username = _securityService?.CurrentUser?.Username ?? string.Empty,
+            Result = AuditResult.Success
+        };
+        try
+        {
+            if (!RequestJustification("Alarm.Config", "Reset", out var justification))
             {
-                Action = "Alarm.Config",
-                Username = _securityService?.CurrentUser?.Username ?? string.Empty,
-                Result = AuditResult.Success
-            };
-            try
-            {
-    if (!RequestJustification("Alarm.Config", "Reset", out var __justification))
-                    {
-                        __audit.Result = AuditResult.Rejected;
-                        __audit.Detail = "用户取消理由输入";
-                        return;
-                    }
-                    __audit.Justification = __justification;
-    Reset();
+                audit.Result = AuditResult.Rejected;
+                audit.Detail = "用户取消理由输入";
+                return;
             }
-            catch (Exception ex)
-            {
-                    __audit.Result = AuditResult.Failed;
-                    __audit.Detail = ex.Message;
+            audit.Justification = justification;
+            Reset();
+        }
+        catch (Exception ex)
+        {
+            audit.Result = AuditResult.Failed;
+            audit.Detail = ex.Message;
             throw;
-            }
-            finally
-            {
-                System.Threading.Interlocked.Exchange(ref _isCommandBusy_Reset, 0);
-                try { _audit?.Log(__audit); } catch { }
-            }
+        }
+        finally
+        {
+            System.Threading.Interlocked.Exchange(ref _isResetCommandBusy, 0);
+            try { _audit?.Log(audit); } catch { }
+        }
     }
 
-    private void ExecuteCommand_ClearAllActive()
+    private void ExecuteClearAllActiveCommand()
     {
-        if (System.Threading.Interlocked.CompareExchange(ref _isCommandBusy_ClearAllActive, 1, 0) != 0) return;
-            var __audit = new SecurityAuditEntry
-            {
-                Action = "Alarm.Clear",
-                Username = _securityService?.CurrentUser?.Username ?? string.Empty,
-                Result = AuditResult.Success
-            };
-            try
-            {
-    ClearAllActive();
-            }
-            catch (Exception ex)
-            {
-                    __audit.Result = AuditResult.Failed;
-                    __audit.Detail = ex.Message;
+        if (System.Threading.Interlocked.CompareExchange(ref _isClearAllActiveCommandBusy, 1, 0) != 0) return;
+        var audit = new SecurityAuditEntry
+        {
+            Action = "Alarm.Clear",
+            Username = _securityService?.CurrentUser?.Username ?? string.Empty,
+            Result = AuditResult.Success
+        };
+        try
+        {
+            ClearAllActive();
+        }
+        catch (Exception ex)
+        {
+            audit.Result = AuditResult.Failed;
+            audit.Detail = ex.Message;
             throw;
-            }
-            finally
-            {
-                System.Threading.Interlocked.Exchange(ref _isCommandBusy_ClearAllActive, 0);
-                try { _audit?.Log(__audit); } catch { }
-            }
+        }
+        finally
+        {
+            System.Threading.Interlocked.Exchange(ref _isClearAllActiveCommandBusy, 0);
+            try { _audit?.Log(audit); } catch { }
+        }
     }
 
     private string GetText(string key, string defaultValue)
