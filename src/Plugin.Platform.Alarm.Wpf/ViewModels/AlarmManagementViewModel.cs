@@ -587,18 +587,18 @@ internal sealed partial class AlarmManagementViewModel : SecuredObservableObject
 
     private static List<AlarmAuditRecord> BuildAlarmOccurrences(IEnumerable<AlarmAuditRecord> auditRecords)
     {
-        var activeStartRecords = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        var activeAlarmIds = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         var occurrences = new List<AlarmAuditRecord>();
 
         foreach (var record in auditRecords.OrderBy(x => x.Timestamp))
         {
             if (record.Operation == AlarmAuditOperation.Clear)
             {
-                activeStartRecords.Remove(record.AlarmId);
+                activeAlarmIds.Remove(record.AlarmId);
                 continue;
             }
 
-            if (record.Operation == AlarmAuditOperation.Raise && activeStartRecords.Add(record.AlarmId))
+            if (record.Operation == AlarmAuditOperation.Raise && activeAlarmIds.Add(record.AlarmId))
             {
                 occurrences.Add(record);
             }

@@ -76,8 +76,8 @@ internal sealed class DefaultAlarmService
         DateTime occurredTime = normalizedRequest.OccurredTime ?? now;
         int dedupWindowMs = Math.Max(0, _settingsService.Settings.ActiveRaiseDedupWindowMs);
 
-        SDM.Core.Models.Alarm? existingSnapshotOutput = null;
-        SDM.Core.Models.Alarm? addedToHistorySnapshotOutput = null;
+        SDM.Core.Models.Alarm? resultSnapshot = null;
+        SDM.Core.Models.Alarm? raisedSnapshot = null;
         SDM.Core.Events.AlarmChangedEvent? changedEvent = null;
 
         _rwLock.EnterWriteLock();
@@ -89,13 +89,13 @@ internal sealed class DefaultAlarmService
             if (existing != null && IsActive(existing) && normalizedRequest.Level <= existing.Level)
             {
                 existing.UpdatedTime = now;
-                existingSnapshotOutput = AlarmSnapshotCloner.Clone(existing);
+                resultSnapshot = AlarmSnapshotCloner.Clone(existing);
             }
             else if (existing != null && !IsActive(existing) && dedupWindowMs > 0
                 && (now - existing.UpdatedTime).TotalMilliseconds < dedupWindowMs)
             {
                 // 刚清除后又抖动时返回最近清除快照，避免下层重复尝试复位联锁。
-                existingSnapshotOutput = AlarmSnapshotCloner.Clone(existing);
+                resultSnapshot = AlarmSnapshotCloner.Clone(existing);
             }
             else
             {
@@ -125,8 +125,8 @@ internal sealed class DefaultAlarmService
 
                 changedEvent = CreateChangedEvent(SDM.Core.Events.AlarmChangeKind.Raised, existing, newAlarm);
                 _logger.Warn($"[报警] {newAlarm.Level}: {newAlarm.AlarmId} State={newAlarm.State} StoreSize={_alarmStore.Count} - {newAlarm.MessageInfo?.DefaultText ?? string.Empty}");
-                addedToHistorySnapshotOutput = AlarmSnapshotCloner.Clone(newAlarm);
-                existingSnapshotOutput = addedToHistorySnapshotOutput;
+                raisedSnapshot = AlarmSnapshotCloner.Clone(newAlarm);
+                resultSnapshot = raisedSnapshot;
             }
         }
         finally
@@ -140,12 +140,12 @@ internal sealed class DefaultAlarmService
         }
 
         // 只有新增或严重级别提升的报警才提交联动动作；避免周期扫描把同一条报警反复写入 PLC。
-        if (addedToHistorySnapshotOutput != null)
+        if (raisedSnapshot != null)
         {
-            SubmitAlarmAction(addedToHistorySnapshotOutput);
+            SubmitAlarmAction(raisedSnapshot);
         }
 
-        return existingSnapshotOutput!;
+        return resultSnapshot!;
     }
 
     private void SubmitAlarmAction(SDM.Core.Models.Alarm alarm)
