@@ -90,6 +90,24 @@ public sealed class StoreTests
         Assert.Equal(["audit.json.imported", "history.json.imported"], Directory.GetFiles(legacy).Select(Path.GetFileName).Order());
     }
 
+    [Fact]
+    public void LegacyJson_WhoseArchivingFails_IsKept_AndImportedOnlyOnceLater()
+    {
+        string folder = Directory.CreateTempSubdirectory("alarm-tests-").FullName;
+        string legacy = Path.Combine(folder, "history", "Alarm");
+        Directory.CreateDirectory(Path.Combine(legacy, "audit.json.imported"));
+        File.WriteAllText(Path.Combine(legacy, "audit.json"), JsonConvert.SerializeObject(new[] { new AlarmAuditRecord { AlarmId = "OLD" } }));
+
+        using var first = new AlarmTestHost(folder: folder);
+        first.Alarms.GetActiveAlarms();
+        Assert.Empty(first.Get<SqliteAlarmAuditStore>().Query(From, To));
+        Directory.Delete(Path.Combine(legacy, "audit.json.imported"));
+        using var host = first.Restart();
+
+        Assert.Single(host.Get<SqliteAlarmAuditStore>().Query(From, To));
+        Assert.Equal(["audit.json.imported"], Directory.GetFiles(legacy).Select(Path.GetFileName));
+    }
+
     private static void Execute(AlarmTestHost host, string sql)
     {
         using var conn = new SQLiteConnection("Data Source=" + Path.Combine(host.Folder, "history", "history.db"));

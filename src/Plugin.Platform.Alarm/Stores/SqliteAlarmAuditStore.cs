@@ -231,9 +231,10 @@ CREATE INDEX IF NOT EXISTS ix_alarm_audit_timestamp ON alarm_audit(timestamp);";
                 {
                     InsertLocked(conn, record);
                 }
+                // 先归档再提交：归档失败则事务回滚，下次启动重试时不会重复导入
+                File.Move(legacyPath, legacyPath + ".imported", overwrite: true);
                 tx.Commit();
             }
-            File.Move(legacyPath, legacyPath + ".imported", overwrite: true);
             _logger.Info($"[AlarmAuditStore] 旧 JSON 审计已导入 SQLite（{list.Count} 条）并归档: {legacyPath}.imported");
         }
         catch (Exception ex) when (ex is IOException or JsonException or SQLiteException)
