@@ -3,8 +3,10 @@ using Newtonsoft.Json.Linq;
 using Plugin.Platform.Alarm.Services;
 using Plugin.Platform.Alarm.Wpf.ViewModels;
 using Prism.Dialogs;
+using Prism.Events;
 using SDM.Core.Abstractions;
 using SDM.Core.Enums;
+using SDM.Core.Events;
 using SDM.Host;
 
 namespace Plugin.Platform.Alarm.Tests;
@@ -36,9 +38,10 @@ public sealed class SettingsTests
     }
 
     [Fact]
-    public void Save_OfAnInvalidDraft_ShowsTheValidationError_AndWritesNothing()
+    public void Save_OfAnInvalidDraft_ShowsTheValidationError_WritesNothing_AndIsAuditedAsFailed()
     {
-        using var host = new AlarmTestHost();
+        var audit = new List<SecurityAuditEntry>();
+        using var host = new AlarmTestHost(configure: s => s.AddSingleton<ISecurityAuditService>(new AuditRecorder(audit)));
         string before = File.ReadAllText(Path.Combine(host.Folder, "machine.json"));
         var settings = host.Get<AlarmSettingsViewModel>();
         settings.MaxHistoryCount = 0;
@@ -48,6 +51,7 @@ public sealed class SettingsTests
         Assert.Equal("保存失败: 报警保留条数和延时配置无效。", settings.StatusText);
         Assert.Equal(before, File.ReadAllText(Path.Combine(host.Folder, "machine.json")));
         Assert.Empty(host.Uploads);
+        Assert.Equal(AuditResult.Failed, Assert.Single(audit).Result);
     }
 
     [Theory]
@@ -118,6 +122,21 @@ public sealed class SettingsTests
 
         Assert.Empty(host.Alarms.GetActiveAlarms());
         Assert.Equal("已清除所有活动报警", settings.StatusText);
+    }
+
+    [Fact]
+    public void ClearAllActive_ThatFails_ShowsTheError_AndIsAuditedAsFailed()
+    {
+        var audit = new List<SecurityAuditEntry>();
+        using var host = new AlarmTestHost(m => m["AlarmSettings"]!["ClearDebounceMs"] = 0, s => s.AddSingleton<ISecurityAuditService>(new AuditRecorder(audit)));
+        host.Raise("A1", AlarmLevel.Warning);
+        host.Get<IEventAggregator>().GetEvent<PubSubEvent<AlarmChangedEvent>>().Subscribe(_ => throw new IOException("看板离线"));
+        var settings = host.Get<AlarmSettingsViewModel>();
+
+        Assert.Throws<IOException>(() => settings.ClearAllActiveCommand.Execute(null));
+
+        Assert.Equal("清除失败: 看板离线", settings.StatusText);
+        Assert.Equal((AuditResult.Failed, "看板离线"), (Assert.Single(audit).Result, audit[0].Detail));
     }
 
     private sealed class AuditRecorder(List<SecurityAuditEntry> entries) : ISecurityAuditService

@@ -60,21 +60,24 @@ public sealed class AlarmSettingsViewModel : SecuredObservableObject
             Username = _securityService?.CurrentUser?.Username ?? string.Empty,
             Result = AuditResult.Success
         };
-        try
+        AsyncUi.FireAndForget(async () =>
         {
-            Save();
-        }
-        catch (Exception ex)
-        {
-            audit.Result = AuditResult.Failed;
-            audit.Detail = ex.Message;
-            throw;
-        }
-        finally
-        {
-            System.Threading.Interlocked.Exchange(ref _isSaveCommandBusy, 0);
-            try { _audit?.Log(audit); } catch { }
-        }
+            try
+            {
+                await SaveAsync().ConfigureAwait(true);
+            }
+            catch (Exception ex)
+            {
+                audit.Result = AuditResult.Failed;
+                audit.Detail = ex.Message;
+                throw;
+            }
+            finally
+            {
+                System.Threading.Interlocked.Exchange(ref _isSaveCommandBusy, 0);
+                try { _audit?.Log(audit); } catch { }
+            }
+        }, "AlarmSettings.Save");
     }
 
     private void ExecuteResetCommand()
@@ -183,24 +186,32 @@ public sealed class AlarmSettingsViewModel : SecuredObservableObject
     }
 
     [SDM.Core.Security.PermissionCommand("Alarm.Config")]
-    private void Save() => AsyncUi.FireAndForget(() => SaveOperationHelper.RunAsync(
-        () =>
-        {
-            _draft.MaxHistoryCount = _maxHistoryCount;
-            _draft.BuzzerEnabled = _buzzerEnabled;
-            _draft.AutoAcknowledgeDelaySec = _autoAcknowledgeDelaySec;
-            _draft.ActiveRaiseDedupWindowMs = _activeRaiseDedupWindowMs;
-            _draft.ClearDebounceMs = _clearDebounceMs;
+    private async Task SaveAsync()
+    {
+        Exception? failure = null;
+        await SaveOperationHelper.RunAsync(
+            () =>
+            {
+                _draft.MaxHistoryCount = _maxHistoryCount;
+                _draft.BuzzerEnabled = _buzzerEnabled;
+                _draft.AutoAcknowledgeDelaySec = _autoAcknowledgeDelaySec;
+                _draft.ActiveRaiseDedupWindowMs = _activeRaiseDedupWindowMs;
+                _draft.ClearDebounceMs = _clearDebounceMs;
 
-            _settingsService.Save(_draft);
-        },
-        () => "报警设置已保存，重启后生效。",
-        ex => GetText("Alarm.SaveFailed", "保存失败: ") + ex.Message,
-        setStatus: text => StatusText = text,
-        toastService: _toastService,
-        logger: _logger,
-        logMessageFactory: ex => $"[AlarmSettings] 保存失败: {ex.Message}"),
-        "AlarmSettings.Save");
+                _settingsService.Save(_draft);
+            },
+            () => "报警设置已保存，重启后生效。",
+            ex =>
+            {
+                failure = ex;
+                return GetText("Alarm.SaveFailed", "保存失败: ") + ex.Message;
+            },
+            setStatus: text => StatusText = text,
+            toastService: _toastService,
+            logger: _logger,
+            logMessageFactory: ex => $"[AlarmSettings] 保存失败: {ex.Message}").ConfigureAwait(true);
+        if (failure != null) System.Runtime.ExceptionServices.ExceptionDispatchInfo.Throw(failure);
+    }
 
     [SDM.Core.Security.PermissionCommand("Alarm.Config", RequireJustification = true)]
     private void Reset()
@@ -227,6 +238,7 @@ public sealed class AlarmSettingsViewModel : SecuredObservableObject
         {
             StatusText = GetText("Alarm.ClearAllFailed", "清除失败: ") + ex.Message;
             _logger?.Warn("[AlarmSettings] 清除失败: " + ex.Message);
+            throw;
         }
     }
 }
